@@ -1,0 +1,7 @@
+namespace DeviceService
+{
+    public interface iDeviceService
+    {
+        T GetDevice<T>();
+    }
+}
