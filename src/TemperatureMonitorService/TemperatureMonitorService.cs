@@ -133,62 +133,69 @@ namespace TemperatureMonitorService
 
             while (!cts.IsCancellationRequested)
             {
-                Dictionary<int, decimal?> temps = GetTemperatures();
-
-                // iterate over each temperature read from the hardware
-                foreach (KeyValuePair<int, decimal?> temp in temps)
+                try
                 {
-                    // Find the probe in the TemperatureMonitors list based on the Id
-                    TemperatureMonitor tempProbe = TemperatureMonitors.Where(x => x.Id == temp.Key).FirstOrDefault();
+                    Dictionary<int, decimal?> temps = GetTemperatures();
 
-                    // Only care if we have a temperature max set and you are not already locked
-                    if (tempProbe != null && !tempProbe.Locked && tempProbe.Max != 0)
+                    // iterate over each temperature read from the hardware
+                    foreach (KeyValuePair<int, decimal?> temp in temps)
                     {
-                        // if the temperature has exceeded the max
-                        if (temp.Value != null && tempProbe.Max <= temp.Value)
+                        // Find the probe in the TemperatureMonitors list based on the Id
+                        TemperatureMonitor tempProbe = TemperatureMonitors.Where(x => x.Id == temp.Key).FirstOrDefault();
+
+                        // Only care if we have a temperature max set and you are not already locked
+                        if (tempProbe != null && !tempProbe.Locked && tempProbe.Max != 0)
                         {
-                            logger.Warn(string.Format("{0} - Temperature Probe #{1} Max Temperature Value Exceeded - Max: {2}° Current: {3}°", 
-                                SERVICE_NAME, tempProbe.Id, tempProbe.Max, temp.Value));
-
-                            TemperatureThresholdExceeded?.Invoke(this, string.Format("Temperature Probe #{0} Max Temperature Value Exceeded - Max: {1}° Current: {2}°",
-                                tempProbe.Id, tempProbe.Max, temp.Value));
-
-                            // Only wait for the shutdown time when the shutdown property is 1 or greater
-                            if (tempProbe.Shutdown > 0)
+                            // if the temperature has exceeded the max
+                            if (temp.Value != null && tempProbe.Max <= temp.Value)
                             {
-                                // Calculate the time when this timer should elapse/fire. So if it is 1 (min) and first temp threshold was exceeded at 12:00pm it will shutdown at 12:01pm provide temp probe reports a consistent bad temp
-                                if (!(tempProbe.TempThreshold.AddMinutes(tempProbe.Shutdown) < DateTime.Now))
+                                logger.Warn(string.Format("{0} - Temperature Probe #{1} Max Temperature Value Exceeded - Max: {2}° Current: {3}°", 
+                                    SERVICE_NAME, tempProbe.Id, tempProbe.Max, temp.Value));
+
+                                TemperatureThresholdExceeded?.Invoke(this, string.Format("Temperature Probe #{0} Max Temperature Value Exceeded - Max: {1}° Current: {2}°",
+                                    tempProbe.Id, tempProbe.Max, temp.Value));
+
+                                // Only wait for the shutdown time when the shutdown property is 1 or greater
+                                if (tempProbe.Shutdown > 0)
                                 {
-                                    continue;
+                                    // Calculate the time when this timer should elapse/fire. So if it is 1 (min) and first temp threshold was exceeded at 12:00pm it will shutdown at 12:01pm provide temp probe reports a consistent bad temp
+                                    if (!(tempProbe.TempThreshold.AddMinutes(tempProbe.Shutdown) < DateTime.Now))
+                                    {
+                                        continue;
+                                    }
                                 }
+
+                                logger.Error(string.Format("{0} - Max Temperature ({1})° Exceeded shutdown time limit for {2}", 
+                                    SERVICE_NAME, tempProbe.Max, string.Join(", ", tempProbe.AreaNames)));
+
+                                using (EfDbContext dbContext = new EfDbContext())
+                                {
+                                    dbContext.Products.Where(x => tempProbe.AreaNames.Contains(x.Area)).ToList().ForEach(x => { x.TempLock = true; });
+                                    dbContext.SaveChanges();
+                                }
+                                tempProbe.Locked = true;
+                                TemperatureLockoutTriggered?.Invoke(this, string.Format("Max Temperature ({0})° Exceeded shutdown time limit for {1}", tempProbe.Max, string.Join(", ", tempProbe.AreaNames)));
+
+                                continue;
                             }
+                        }
 
-                            logger.Error(string.Format("{0} - Max Temperature ({1})° Exceeded shutdown time limit for {2}", 
-                                SERVICE_NAME, tempProbe.Max, string.Join(", ", tempProbe.AreaNames)));
+                        // If the temperature is okay, then set the temp threshold to now
+                        tempProbe.TempThreshold = DateTime.Now;
+                    }
 
-                            using (EfDbContext dbContext = new EfDbContext())
-                            {
-                                dbContext.Products.Where(x => tempProbe.AreaNames.Contains(x.Area)).ToList().ForEach(x => { x.TempLock = true; });
-                                dbContext.SaveChanges();
-                            }
-                            tempProbe.Locked = true;
-                            TemperatureLockoutTriggered?.Invoke(this, string.Format("Max Temperature ({0})° Exceeded shutdown time limit for {1}", tempProbe.Max, string.Join(", ", tempProbe.AreaNames)));
-
-                            continue;
+                    // We want to check if the current time is perfectly divisible by the temp log interval, so if the log interval is 5 minutes (meaning log the temp every 5 minutes) only check to log if it's 12:05PM, 12:10PM, etc...
+                    if (TempLogInterval > 0)
+                    {
+                        if ((DateTime.Now.Hour * 60 + DateTime.Now.Minute) % TempLogInterval == 0)
+                        {
+                            temperatureLogger.Info(TempLogOutput(temps));
                         }
                     }
-
-                    // If the temperature is okay, then set the temp threshold to now
-                    tempProbe.TempThreshold = DateTime.Now;
                 }
-
-                // We want to check if the current time is perfectly divisible by the temp log interval, so if the log interval is 5 minutes (meaning log the temp every 5 minutes) only check to log if it's 12:05PM, 12:10PM, etc...
-                if (TempLogInterval > 0)
+                catch (Exception ex)
                 {
-                    if ((DateTime.Now.Hour * 60 + DateTime.Now.Minute) % TempLogInterval == 0)
-                    {
-                        temperatureLogger.Info(TempLogOutput(temps));
-                    }
+                    logger.Error(ex, "Temperature Monitor Service - RunMonitor - An unhandled exception has occurred");
                 }
 
                 // Wait one minute to check temps

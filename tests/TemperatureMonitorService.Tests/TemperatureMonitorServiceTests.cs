@@ -74,6 +74,23 @@ namespace TemperatureMonitorService.Tests
         }
 
         [Fact]
+        public void Start_KeepsMonitoringAfterAFailedReading()
+        {
+            TemperatureMonitorService service = CreateService(@"{ ""TEMPMONITOR_1_AREAS"": ""A"", ""TEMPMONITOR_1_MAX"": 90 }", "1=abc",
+                new Product { Area = "A" });
+            ManualResetEventSlim locked = new ManualResetEventSlim();
+            service.TemperatureLockoutTriggered += (sender, message) => locked.Set();
+
+            service.Start();
+            Thread.Sleep(2000);
+            File.WriteAllText(Path.Combine(folder, "sensors.txt"), "1=95");
+            bool lockedAfterNextReading = locked.Wait(70000);
+            service.Stop();
+
+            Assert.True(lockedAfterNextReading);
+        }
+
+        [Fact]
         public void GetTemperatures_AddsOffsets_AndMissingReadingShowsOff()
         {
             TemperatureMonitorService service = CreateService(@"{ ""TEMPMONITOR_1_OFFSET"": 1.5 }", "1=70\n3=60");
