@@ -69,36 +69,36 @@ namespace TemperatureMonitorService
                 new TemperatureMonitor(1)
                 {
                     AreaNames = parseAreas(configurationService.GetValue(SettingNames.TEMPMONITOR_1_AREAS)),
-                    Max = (decimal) configurationService.GetValue(SettingNames.TEMPMONITOR_1_MAX, 0),
-                    Offset = (decimal) configurationService.GetValue(SettingNames.TEMPMONITOR_1_OFFSET, 0),
+                    Max = configurationService.GetValue(SettingNames.TEMPMONITOR_1_MAX, 0.0m),
+                    Offset = configurationService.GetValue(SettingNames.TEMPMONITOR_1_OFFSET, 0.0m),
                     Shutdown = configurationService.GetValue(SettingNames.TEMPMONITOR_1_SHUTDOWN, 0)
                 },
                 new TemperatureMonitor(2)
                 {
                     AreaNames = parseAreas(configurationService.GetValue(SettingNames.TEMPMONITOR_2_AREAS)),
-                    Max = (decimal) configurationService.GetValue(SettingNames.TEMPMONITOR_2_MAX, 0),
-                    Offset = (decimal) configurationService.GetValue(SettingNames.TEMPMONITOR_2_OFFSET, 0),
+                    Max = configurationService.GetValue(SettingNames.TEMPMONITOR_2_MAX, 0.0m),
+                    Offset = configurationService.GetValue(SettingNames.TEMPMONITOR_2_OFFSET, 0.0m),
                     Shutdown = configurationService.GetValue(SettingNames.TEMPMONITOR_2_SHUTDOWN, 0)
                 },
                 new TemperatureMonitor(3)
                 {
                     AreaNames = parseAreas(configurationService.GetValue(SettingNames.TEMPMONITOR_3_AREAS)),
-                    Max = (decimal) configurationService.GetValue(SettingNames.TEMPMONITOR_3_MAX, 0),
-                    Offset = (decimal) configurationService.GetValue(SettingNames.TEMPMONITOR_3_OFFSET, 0),
+                    Max = configurationService.GetValue(SettingNames.TEMPMONITOR_3_MAX, 0.0m),
+                    Offset = configurationService.GetValue(SettingNames.TEMPMONITOR_3_OFFSET, 0.0m),
                     Shutdown = configurationService.GetValue(SettingNames.TEMPMONITOR_3_SHUTDOWN, 0)
                 },
                 new TemperatureMonitor(4)
                 {
                     AreaNames = parseAreas(configurationService.GetValue(SettingNames.TEMPMONITOR_4_AREAS)),
-                    Max = (decimal) configurationService.GetValue(SettingNames.TEMPMONITOR_4_MAX, 0),
-                    Offset = (decimal) configurationService.GetValue(SettingNames.TEMPMONITOR_4_OFFSET, 0),
+                    Max = configurationService.GetValue(SettingNames.TEMPMONITOR_4_MAX, 0.0m),
+                    Offset = configurationService.GetValue(SettingNames.TEMPMONITOR_4_OFFSET, 0.0m),
                     Shutdown = configurationService.GetValue(SettingNames.TEMPMONITOR_4_SHUTDOWN, 0)
                 },
                 new TemperatureMonitor(5)
                 {
                     AreaNames = parseAreas(configurationService.GetValue(SettingNames.TEMPMONITOR_5_AREAS)),
-                    Max = (decimal) configurationService.GetValue(SettingNames.TEMPMONITOR_5_MAX, 0),
-                    Offset = (decimal) configurationService.GetValue(SettingNames.TEMPMONITOR_5_OFFSET, 0),
+                    Max = configurationService.GetValue(SettingNames.TEMPMONITOR_5_MAX, 0.0m),
+                    Offset = configurationService.GetValue(SettingNames.TEMPMONITOR_5_OFFSET, 0.0m),
                     Shutdown = configurationService.GetValue(SettingNames.TEMPMONITOR_5_SHUTDOWN, 0)
                 }
             };

@@ -56,11 +56,12 @@ namespace TemperatureMonitorService.Tests
             TemperatureMonitorService service = CreateService(@"{
                 ""TEMPMONITOR_1_AREAS"": ""A, B"", ""TEMPMONITOR_1_MAX"": 90, ""TEMPMONITOR_1_SHUTDOWN"": 0,
                 ""TEMPMONITOR_2_AREAS"": ""C"", ""TEMPMONITOR_2_MAX"": 90, ""TEMPMONITOR_2_SHUTDOWN"": 5,
-                ""TEMPMONITOR_3_AREAS"": ""D"", ""TEMPMONITOR_3_MAX"": 90 }",
-                "1=90\n2=95\n3=89",
+                ""TEMPMONITOR_3_AREAS"": ""D"", ""TEMPMONITOR_3_MAX"": 90,
+                ""TEMPMONITOR_4_AREAS"": ""E"", ""TEMPMONITOR_4_MAX"": 60.5, ""TEMPMONITOR_4_SHUTDOWN"": 5 }",
+                "1=90\n2=95\n3=89\n4=61",
                 new Product { Area = "A" }, new Product { Area = "B" }, new Product { Area = "C" }, new Product { Area = "D" });
             string lockout = null;
-            CountdownEvent exceeded = new CountdownEvent(2);
+            CountdownEvent exceeded = new CountdownEvent(3);
             service.TemperatureLockoutTriggered += (sender, message) => lockout = message;
             service.TemperatureThresholdExceeded += (sender, message) => exceeded.Signal();
 
@@ -100,6 +101,7 @@ namespace TemperatureMonitorService.Tests
             service.Stop();
 
             Assert.Equal(new decimal?[] { 71.5m, null, 60m, null, null }, temps.Values);
+            Assert.Equal(1.5m, service.TemperatureMonitors[0].Offset);
             Assert.Equal("Current Temperatures T1: 71.5°F T2: OFF T3: 60.0°F T4: OFF T5: OFF ", service.TempLogOutput(temps));
         }
 
