@@ -159,7 +159,7 @@ namespace TemperatureMonitorService
                                 if (tempProbe.Shutdown > 0)
                                 {
                                     // Calculate the time when this timer should elapse/fire. So if it is 1 (min) and first temp threshold was exceeded at 12:00pm it will shutdown at 12:01pm provide temp probe reports a consistent bad temp
-                                    if (!(tempProbe.TempThreshold.AddMinutes(tempProbe.Shutdown) < DateTime.Now))
+                                    if (tempProbe.TempThreshold.AddMinutes(tempProbe.Shutdown) >= DateTime.Now)
                                     {
                                         continue;
                                     }
